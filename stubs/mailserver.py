@@ -18,7 +18,7 @@ context.load_cert_chain(os.path.join(os.path.dirname(os.path.abspath(__file__)),
 
 
 def authenticate(server, session, envelope, mechanism, auth_data):
-    return AuthResult(success=auth_data.password == password)
+    return AuthResult(success=auth_data.password == password, handled=False)
 
 
 class Mailbox:
