@@ -35,7 +35,7 @@ public class MailTests
             Xdo("key", "shift+Tab");
             Xdo("type", Password);
             Xdo("key", "Tab", "space");
-            WaitFor(() => File.Exists(PasswordFile));
+            WaitFor(() => Written(PasswordFile));
             window.Kill();
         }
         Assert.Equal((0, "CREDENTIAL_ACCESS_OK\n"), Printed(quoteMail, "", "--check"));
@@ -110,7 +110,7 @@ public class MailTests
             Assert.False(File.Exists(PasswordFile) || File.Exists(status));
             Assert.Empty(Delivered());
             Xdo("key", "shift+Tab", "shift+Tab", "End", "BackSpace", "Tab", "Tab", "space");
-            WaitFor(() => File.Exists(status));
+            WaitFor(() => Written(status));
             window.Kill();
         }
         var id = Regex.Match(File.ReadAllText(status), "^\\{\"status\":\"accepted\",\"id\":\"([0-9a-f]{12})\",\"at\":\"[^\"]+\"\\}$").Groups[1].Value;
@@ -124,7 +124,7 @@ public class MailTests
             Xdo("key", "Tab");
             Xdo("type", "not the mailbox password");
             Xdo("key", "Tab", "space");
-            WaitFor(() => File.Exists(status));
+            WaitFor(() => Written(status));
             window.Kill();
         }
         Assert.Contains("\"status\":\"unconfirmed\"", File.ReadAllText(status));

@@ -101,6 +101,9 @@ public sealed class StandIns : IDisposable
         }
     }
 
+    /// <summary>Whether a window has finished writing a file, so that it can be closed.</summary>
+    public static bool Written(string file) => File.Exists(file) && new FileInfo(file).Length > 0;
+
     /// <summary>Sends keys or text with xdotool to the window that has the focus.</summary>
     public static void Xdo(params string[] args) => Assert.Equal(0, Finish(Start("xdotool", null, args)).Code);
 
@@ -120,7 +123,7 @@ public sealed class StandIns : IDisposable
         using var window = Window(Exe(part, "QuoteMail"), "Norbeza quote email setup");
         Xdo("type", password);
         Xdo("key", "Tab", "space");
-        WaitFor(() => File.Exists(PasswordFile) && new FileInfo(PasswordFile).Length > 0);
+        WaitFor(() => Written(PasswordFile));
         window.Kill();
     }
 
