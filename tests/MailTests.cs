@@ -13,7 +13,12 @@ public class MailTests
     static readonly string Images = Path.Combine(Quotes, "email-images");
     static readonly string DailyMail = Exe("004_part", "DailyMail"), QuoteImageMail = Exe("007_part", "QuoteImageMail");
 
-    public MailTests() => Delivered();
+    public MailTests()
+    {
+        Delivered();
+        Directory.CreateDirectory(Reports);
+        Directory.CreateDirectory(Images);
+    }
 
     /// <summary>The text body; Mono's mail client writes the byte order mark of a UTF-8 body encoding.</summary>
     static string Body(MimeKit.MimeMessage message) => message.TextBody.TrimStart('\uFEFF');
@@ -50,7 +55,7 @@ public class MailTests
     [Fact]
     public void SecondQuoteMailSendsFromAndToTheShopMailbox()
     {
-        SavePassword(Password, "005_part");
+        SavePassword(Password);
         Assert.Equal((0, "SENT\n"), Printed(Exe("005_part", "QuoteMail"), "Quote 21 is unpaid.\n", "--send"));
         var message = Delivered().Single();
         Assert.Equal(("sales@shop.example", "sales@shop.example"), (message.From.ToString(), message.To.ToString()));
@@ -61,7 +66,6 @@ public class MailTests
     public void DailyMailSendsTheReportWithItsWorkbookAndTheLowStockAlert()
     {
         SavePassword(Password);
-        Directory.CreateDirectory(Reports);
         var report = Path.Combine(Reports, "daily-" + Guid.NewGuid().ToString("N") + ".csv");
         File.WriteAllText(report, "quote,total\n17,12.50\n");
         File.WriteAllText(Path.ChangeExtension(report, ".xlsx"), "workbook");
@@ -135,7 +139,6 @@ public class MailTests
     public void QuoteImageMailSendsAQuotePdf()
     {
         SavePassword(Password);
-        Directory.CreateDirectory(Images);
         var pdf = Path.Combine(Images, "quote-" + Guid.NewGuid().ToString("N") + ".pdf");
         File.WriteAllText(pdf, "%PDF-1.4");
         Assert.Equal((0, "ACCEPTED\n"), Printed(QuoteImageMail, "Your quote is attached.\n", "sales@norbeza.example", pdf));
@@ -150,7 +153,6 @@ public class MailTests
     public void QuoteImageMailRefusesOtherFilesRecipientsAndPasswords()
     {
         SavePassword(Password);
-        Directory.CreateDirectory(Images);
         var image = Path.Combine(Images, "quote.png");
         var outside = Path.Combine(Temp(), "quote.pdf");
         File.WriteAllText(image, "");

@@ -117,10 +117,10 @@ public sealed class StandIns : IDisposable
     }
 
     /// <summary>Saves a mailbox password through a QuoteMail setup window, as the shop owner would.</summary>
-    public static void SavePassword(string password, string part = "005_part")
+    public static void SavePassword(string password)
     {
         File.Delete(PasswordFile);
-        using var window = Window(Exe(part, "QuoteMail"), "Norbeza quote email setup");
+        using var window = Window(Exe("005_part", "QuoteMail"), "Norbeza quote email setup");
         Xdo("type", password);
         Xdo("key", "Tab", "space");
         WaitFor(() => Written(PasswordFile));
