@@ -79,7 +79,7 @@ public class SetupTests
         File.Delete(TrialLog);
         var dialog = Window(Setup, "Norbeza Takeaway POS Setup", home);
         Xdo("key", "Return");
-        Xdo("search", "--sync", "--onlyvisible", "--name", "Setup could not complete");
+        Shown("Setup could not complete");
         Assert.Matches(new Regex("^POST /licensing/device/trial \\{\"machine\":\"[0-9a-f]{64}\"\\}\n$"), File.ReadAllText(TrialLog));
         Xdo("key", "Return");
         Assert.Equal(1, Finish(dialog).Code);

@@ -33,7 +33,7 @@ public sealed class StandIns : IDisposable
         File.Delete("/tmp/.X57-lock");
         File.Delete("/tmp/.X11-unix/X57");
         servers = new[] {
-            Start("Xvfb", null, ":57", "-screen", "0", "1024x768x24"),
+            Start("Xvfb", null, ":57", "-noreset", "-screen", "0", "1024x768x24"),
             Start("/usr/bin/python3", null, Path.Combine(Root, "stubs", "mailserver.py"), Password, Mail),
             Start("/usr/bin/python3", null, Path.Combine(Root, "stubs", "trialservice.py"), TrialLog) };
         Assert.Equal("listening", servers[1].StandardOutput.ReadLine());
@@ -111,9 +111,16 @@ public sealed class StandIns : IDisposable
     public static Process Window(string exe, string title, string home = null)
     {
         var window = Start("mono", home, exe);
-        Xdo("search", "--sync", "--onlyvisible", "--name", title);
-        Thread.Sleep(1000);
+        Shown(title);
         return window;
+    }
+
+    /// <summary>Waits until a window with the title is shown; xdotool exits 1 when another window closes
+    /// while it searches, so it searches again.</summary>
+    public static void Shown(string title)
+    {
+        WaitFor(() => Finish(Start("xdotool", null, "search", "--onlyvisible", "--name", title)).Code == 0);
+        Thread.Sleep(1000);
     }
 
     /// <summary>Saves a mailbox password through a QuoteMail setup window, as the shop owner would.</summary>
