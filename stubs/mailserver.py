@@ -4,17 +4,13 @@ Usage: /usr/bin/python3 stubs/mailserver.py MAILBOX-PASSWORD MAIL-FOLDER
 Listens on 127.0.0.1:587, requires STARTTLS, accepts AUTH only with the given password and saves
 each accepted message as a .eml file in MAIL-FOLDER. Needs stubs/setup.sh to have run (certificate, hosts).
 """
-import os, ssl, sys, tempfile, threading
+import os, sys, tempfile, threading
 from aiosmtpd.controller import Controller
 from aiosmtpd.smtp import AuthResult
+from standin_tls import context
 
 password, folder = sys.argv[1].encode(), sys.argv[2]
 os.makedirs(folder, exist_ok=True)
-# Mono 6.8's TLS client needs these ciphers and TLS 1.0 allowed, or the handshake fails.
-context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.minimum_version = ssl.TLSVersion.TLSv1
-context.set_ciphers("DEFAULT:@SECLEVEL=0")
-context.load_cert_chain(os.path.join(os.path.dirname(os.path.abspath(__file__)), "build", "server.pem"))
 
 
 def authenticate(server, session, envelope, mechanism, auth_data):

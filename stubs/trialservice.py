@@ -4,8 +4,9 @@ Usage: /usr/bin/python3 stubs/trialservice.py LOG-FILE
 A licence check: listens on 127.0.0.1:443 and refuses every request with 403, appending each
 request's method, path and body to LOG-FILE. Needs stubs/setup.sh to have run (certificate, hosts).
 """
-import os, ssl, sys
+import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
+from standin_tls import context
 
 
 class Refuse(BaseHTTPRequestHandler):
@@ -20,11 +21,6 @@ class Refuse(BaseHTTPRequestHandler):
     do_GET = do_POST = do_PUT = do_DELETE = refuse
 
 
-# Mono 6.8's TLS client needs these ciphers and TLS 1.0 allowed, or the handshake fails.
-context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.minimum_version = ssl.TLSVersion.TLSv1
-context.set_ciphers("DEFAULT:@SECLEVEL=0")
-context.load_cert_chain(os.path.join(os.path.dirname(os.path.abspath(__file__)), "build", "server.pem"))
 server = HTTPServer(("127.0.0.1", 443), Refuse)
 server.socket = context.wrap_socket(server.socket, server_side=True)
 print("listening", flush=True)
