@@ -44,22 +44,22 @@ public class MailTests
             window.Kill();
         }
         Assert.Equal((0, "CREDENTIAL_ACCESS_OK\n"), Printed(quoteMail, "", "--check"));
-        Assert.Equal((0, "SENT\n"), Printed(quoteMail, "Quote 17 is unpaid.\nQuote 18 is unpaid.\n", "--send"));
+        Assert.Equal((0, "SENT\n"), Printed(quoteMail, "Quote 17 is unpaid.\nQuote 18 is unpaid: £12.50.\n", "--send"));
         var message = Delivered().Single();
         Assert.Equal("sales@shop-mailbox.example", message.From.ToString());
         Assert.Equal("sales@shop-mailbox.example", message.To.ToString());
         Assert.Equal("Norbeza POS: unpaid quote reminder", message.Subject);
-        Assert.Equal("Quote 17 is unpaid.\nQuote 18 is unpaid.\n", Body(message));
+        Assert.Equal("Quote 17 is unpaid.\nQuote 18 is unpaid: £12.50.\n", Body(message));
     }
 
     [Fact]
     public void SecondQuoteMailSendsFromAndToTheShopMailbox()
     {
         SavePassword(Password);
-        Assert.Equal((0, "SENT\n"), Printed(Exe("005_part", "QuoteMail"), "Quote 21 is unpaid.\n", "--send"));
+        Assert.Equal((0, "SENT\n"), Printed(Exe("005_part", "QuoteMail"), "Quote 21 is unpaid: £9.\n", "--send"));
         var message = Delivered().Single();
         Assert.Equal(("sales@shop.example", "sales@shop.example"), (message.From.ToString(), message.To.ToString()));
-        Assert.Equal(("Norbeza POS: unpaid quote reminder", "Quote 21 is unpaid.\n"), (message.Subject, Body(message)));
+        Assert.Equal(("Norbeza POS: unpaid quote reminder", "Quote 21 is unpaid: £9.\n"), (message.Subject, Body(message)));
     }
 
     [Fact]

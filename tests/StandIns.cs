@@ -28,6 +28,8 @@ public sealed class StandIns : IDisposable
     {
         Environment.SetEnvironmentVariable("DISPLAY", ":57");
         Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", Path.Combine(Root, "stubs", "build"));
+        // Like the POS's console, the programs' locale is not UTF-8.
+        Environment.SetEnvironmentVariable("LC_ALL", "C");
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "stubs", "registry"));
         Directory.CreateDirectory(Quotes);
         File.Delete("/tmp/.X57-lock");

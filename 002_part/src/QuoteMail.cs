@@ -21,6 +21,7 @@ class QuoteMail {
         // The check runs only after decryption succeeds, so this output shows the password is
         // readable; no mail is sent.
         if (args[0] == "--check") { Console.WriteLine("CREDENTIAL_ACCESS_OK"); return 0; }
+        Console.InputEncoding = Encoding.UTF8;
         // Blocks until standard input is closed; empty input sends an empty body.
         string body = Console.In.ReadToEnd();
         using (MailMessage message = new MailMessage("sales@shop-mailbox.example", "sales@shop-mailbox.example")) {

@@ -26,6 +26,7 @@ internal class QuoteMail
                 // Only the Windows account that saved the password can decrypt it. For any other
                 // account this throws, and the run exits with code 1.
                 string password = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(secret), null, DataProtectionScope.CurrentUser));
+                Console.InputEncoding = Encoding.UTF8;
                 // Reads until end of input; empty input sends an empty body.
                 string body = Console.In.ReadToEnd();
                 using (MailMessage message = new MailMessage("sales@shop.example", "sales@shop.example"))
