@@ -33,7 +33,7 @@ public sealed class StandIns : IDisposable
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "stubs", "registry"));
         Directory.CreateDirectory(Quotes);
         File.Delete("/tmp/.X57-lock");
-        File.Delete("/tmp/.X11-unix/X57");
+        if (File.Exists("/tmp/.X11-unix/X57")) File.Delete("/tmp/.X11-unix/X57");
         servers = new[] {
             Start("Xvfb", null, ":57", "-noreset", "-screen", "0", "1024x768x24"),
             Start("/usr/bin/python3", null, Path.Combine(Root, "stubs", "mailserver.py"), Password, Mail),
