@@ -11,8 +11,8 @@ internal class Setup
     static int Main(string[] args)
     {
         try {
-            bool isTest = args.Length == 2 && args[0] == "--upgrade-test";
-            bool isExtractTest = isTest || (args.Length == 2 && args[0] == "--extract-test");
+            bool isUpgradeTest = args.Length == 2 && args[0] == "--upgrade-test";
+            bool isExtractTest = isUpgradeTest || (args.Length == 2 && args[0] == "--extract-test");
             string destination = isExtractTest ? Path.GetFullPath(args[1]) : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Programs", "Norbeza Takeaway POS");
@@ -26,7 +26,7 @@ internal class Setup
             // Only a folder that already holds the host script and one of the two executable names
             // is upgraded. An extract test never writes into a non-empty folder; only an upgrade
             // test may.
-            if (existing && ((isExtractTest && !isTest) ||
+            if (existing && ((isExtractTest && !isUpgradeTest) ||
                 !File.Exists(Path.Combine(destination, "resources", "norbeza-takeaway-host.cjs")) ||
                 (!File.Exists(Path.Combine(destination, "RetailPOS.exe")) &&
                 !File.Exists(Path.Combine(destination, "NorbezaTakeawayPOS.exe")))))
