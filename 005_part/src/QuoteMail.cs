@@ -17,15 +17,15 @@ internal class QuoteMail
             // the send run share the password file only when started from the same install.
             string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "Norbeza-Quotes"));
             Directory.CreateDirectory(folder);
-            string secret = Path.Combine(folder, "mail-password.bin");
+            string passwordFile = Path.Combine(folder, "mail-password.bin");
             // Any other first argument, or none, opens the setup window.
             if (args.Length > 0 && args[0] == "--send")
             {
-                if (!File.Exists(secret))
+                if (!File.Exists(passwordFile))
                     throw new Exception("Business email setup is incomplete.");
                 // Only the Windows account that saved the password can decrypt it. For any other
                 // account this throws, and the run exits with code 1.
-                string password = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(secret), null, DataProtectionScope.CurrentUser));
+                string password = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(passwordFile), null, DataProtectionScope.CurrentUser));
                 Console.InputEncoding = Encoding.UTF8;
                 // Reads until end of input; empty input sends an empty body.
                 string body = Console.In.ReadToEnd();
@@ -58,7 +58,7 @@ internal class QuoteMail
                     // A blank or whitespace-only password is rejected. Otherwise each save
                     // overwrites the earlier file.
                     if (string.IsNullOrWhiteSpace(passwordBox.Text)) { status.Text = "Enter the mailbox password."; return; }
-                    File.WriteAllBytes(secret, ProtectedData.Protect(Encoding.UTF8.GetBytes(passwordBox.Text), null, DataProtectionScope.CurrentUser));
+                    File.WriteAllBytes(passwordFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(passwordBox.Text), null, DataProtectionScope.CurrentUser));
                     passwordBox.Clear();
                     status.Text = "Saved securely. Delivery will be tested at the next reminder run.";
                 }
