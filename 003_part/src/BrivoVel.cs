@@ -64,10 +64,10 @@ public class BrivoVel
             if (printer.Length == 0 || printer.Length > 512 || printer.IndexOf('\0') >= 0)
                 throw new ArgumentException("Invalid printer name");
 
-            byte command = (byte)(args[1] == "5" ? 1 : 0);
+            byte pinSelector = (byte)(args[1] == "5" ? 1 : 0);
             // ESC p m t1 t2: m selects the pin (0 for pin 2, 1 for pin 5); 25 and 250 units of 2
             // ms give 50 ms on, 500 ms off.
-            byte[] bytes = new byte[] { 0x1B, 0x70, command, 0x19, 0xFA };
+            byte[] bytes = new byte[] { 0x1B, 0x70, pinSelector, 0x19, 0xFA };
             IntPtr printerHandle;
             Check(OpenPrinter(printer, out printerHandle, IntPtr.Zero));
             // Set once StartDocPrinter succeeds and cleared after EndDocPrinter, so finally aborts
